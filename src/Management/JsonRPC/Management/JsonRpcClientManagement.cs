@@ -163,7 +163,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
                     {
                         if (_localPublishedInterfaces.Contains(interfaceType.FullName!))
                         {
-                            throw new InterfacePublishingFailureException("Interface with name " + interfaceType.FullName + " has already been published.");
+                            throw new InterfacePublishingFailureException(interfaceType.FullName!, "Interface with name " + interfaceType.FullName + " has already been published.");
                         }
 
                         _Rpc.AddLocalRpcTarget(interfaceType, interfaceImplementation,

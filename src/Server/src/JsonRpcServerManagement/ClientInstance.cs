@@ -94,7 +94,7 @@ internal class ClientInstance : IClientInstance, IRpcServerContract, IRpcClientC
 
         _Rpc.Disconnected += OnDisconnected;
         _Rpc.TraceSource.Listeners.Remove("Default");
-        _Rpc.TraceSource = _TraceSource;
+        _Rpc.TraceSource = _TraceSource ?? _Rpc.TraceSource;
         _Rpc.AddLocalRpcTarget<IRpcServerContract>(this, new JsonRpcTargetOptions
         {
             MethodNameTransform = CommonMethodNameTransforms.Prepend(typeof(IRpcServerContract).FullName + ":"),

@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 
 namespace Torritix.RPC.Management.JsonRPC.Server;
 
-public class JsonRpcServerManagement : IJsonRpcServerManagement
+public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManagement
 {
 #pragma warning disable CA1819
 
@@ -26,7 +26,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement
 
         if (configurationSettings == null)
         {
-            RpcConfigurationSettings = RpcConfigurationSettingsHelper.Default;
+            RpcConfigurationSettings = new DefaultRpcConfigurationSettings();
         }
         else
         {

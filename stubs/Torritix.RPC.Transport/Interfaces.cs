@@ -1,7 +1,5 @@
 // Stand-in for the interfaces of Torritix.RPC.Transport, the maker's transport library that no registry serves:
 // only the members that Torritix.RPC.Management calls.
-using System.Diagnostics;
-
 namespace Torritix.RPC.Transport.Interfaces
 {
     /// <summary>

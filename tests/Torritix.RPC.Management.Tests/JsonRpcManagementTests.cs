@@ -24,13 +24,13 @@ public sealed class JsonRpcManagementTests : IDisposable
 {
     private static readonly TimeSpan _Timeout = TimeSpan.FromSeconds(60);
     private readonly string _PipeName = "Torritix.RPC.Tests." + Guid.NewGuid().ToString("N");
-    private readonly Stack<Action> _Cleanup = new();
+    private readonly Stack<IDisposable> _Cleanup = new();
 
     public void Dispose()
     {
         while (_Cleanup.Count > 0)
         {
-            _Cleanup.Pop()();
+            _Cleanup.Pop().Dispose();
         }
     }
 
@@ -59,7 +59,7 @@ public sealed class JsonRpcManagementTests : IDisposable
         Task<IClientContext> registered = Next<IClientContext>(h => server.RemoteClientRegisteredEvent += h);
         var clientId = Guid.NewGuid();
         var client = new JsonRpcClientManagement(clientId, "named client", new NamedPipeClientStreamProvider(_PipeName));
-        _Cleanup.Push(client.Dispose);
+        _Cleanup.Push(client);
         client.Start();
 
         IClientContext context = await registered;
@@ -227,15 +227,15 @@ public sealed class JsonRpcManagementTests : IDisposable
         var streamProvider = new NamedPipeServerStreamProvider(_PipeName);
         streamProvider.Start();
         var server = new JsonRpcServerManagement(streamProvider, traceSource: traceSource);
-        _Cleanup.Push(streamProvider.Dispose);
-        _Cleanup.Push(server.Dispose);
+        _Cleanup.Push(streamProvider);
+        _Cleanup.Push(server);
         return (streamProvider, server);
     }
 
     private JsonRpcClientManagement NewClient(string name = "client")
     {
         var client = new JsonRpcClientManagement(Guid.NewGuid(), name, new NamedPipeClientStreamProvider(_PipeName));
-        _Cleanup.Push(client.Dispose);
+        _Cleanup.Push(client);
         return client;
     }
 

@@ -19,7 +19,7 @@ using Torritix.RPC.Transport.Helpers;
 
 namespace Torritix.RPC.Management.JsonRPC.Client
 {
-    public class JsonRpcClientManagement : IJsonRpcClientManagement, IRpcClientContract
+    public class JsonRpcClientManagement : IJsonRpcClientManagement, IRpcClientContract, IDisposable
     {
         private readonly CancellationTokenSource _clientDisposalCancellationSource = new();
 

@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 
 namespace Torritix.RPC.Management.JsonRPC.Server;
 
-public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManagement
+public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManagement, IDisposable
 {
 #pragma warning disable CA1819
 

@@ -1,9 +1,11 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using Torritix.RPC.Management.Interfaces;
 using Torritix.RPC.Management.JsonRPC.Client;
 using Torritix.RPC.Management.JsonRPC.Exceptions;
 using Torritix.RPC.Management.JsonRPC.Server;
 using Torritix.RPC.Transport;
+using Torritix.RPC.Transport.Interfaces;
 
 namespace Torritix.RPC.Management.Tests;
 
@@ -68,7 +70,7 @@ public sealed class JsonRpcManagementTests : IDisposable
         Assert.Equal("named client", context.ClientName);
     }
 
-    [Fact] // jobs 2, 11 and 14
+    [Fact] // jobs 2, 11 and 14, and issue 11: a context equal to the client's but another instance
     public async Task ClientPublishesInterface_ServerHearsOfItFindsAndCallsIt()
     {
         (JsonRpcServerManagement server, JsonRpcClientManagement client, IClientContext context) = await ConnectAsync();
@@ -79,6 +81,7 @@ public sealed class JsonRpcManagementTests : IDisposable
         Assert.Equal(typeof(ICalculator).FullName, await published);
         var calculator = (ICalculator)await server.GetInterfaceAsync(typeof(ICalculator), context);
         Assert.Equal(5, await calculator.AddAsync(2, 3));
+        Assert.Same(calculator, await server.GetInterfaceAsync(typeof(ICalculator), new ClientContextCopy(context.ClientId, context.ClientName, context.TransportContext)));
     }
 
     [Fact] // job 2's error paths, and issue 4: the name of a twice-published interface
@@ -152,10 +155,16 @@ public sealed class JsonRpcManagementTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(async () => await server.IsInterfaceAvailableAsync(typeof(Calculator)));
     }
 
-    [Fact] // job 15, and the unknown context of jobs 11 and 12
+    [Fact] // job 15, the unknown context of jobs 11 and 12, and issue 11: a client that left before it registered
     public async Task LostClient_IsNoLongerListedOrCallable()
     {
-        (JsonRpcServerManagement server, JsonRpcClientManagement client, IClientContext context) = await ConnectAsync();
+        JsonRpcServerManagement server = StartServer(new TraceSource("server")).Server;
+        using (var unregistered = new NamedPipeClientStream(".", _PipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await unregistered.ConnectAsync(_Timeout, CancellationToken.None);
+        }
+
+        (_, JsonRpcClientManagement client, IClientContext context) = await ConnectAsync(server);
         await client.PublishInterfaceAsync(typeof(ICalculator), new Calculator());
         Task<IClientContext> lost = Next<IClientContext>(h => server.RemoteClientLostEvent += h);
 
@@ -261,6 +270,14 @@ public sealed class JsonRpcManagementTests : IDisposable
     }
 
     private static Task Next(Action<EventHandler> subscribe) => Next<EventArgs>(h => subscribe((s, e) => h(s, e)));
+
+    /// <summary>
+    /// A caller's own copy of a client's context: equal by value to the server's, but another instance.
+    /// </summary>
+    private sealed record ClientContextCopy(Guid ClientId, string ClientName, ITransportContext TransportContext) : IClientContext
+    {
+        public bool Equals(IClientContext? other) => other != null && ClientId == other.ClientId && ClientName == other.ClientName;
+    }
 
     private sealed class Calculator : ICalculator
     {

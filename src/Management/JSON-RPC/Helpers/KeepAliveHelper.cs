@@ -30,8 +30,8 @@ namespace Torritix.RPC.Management.JsonRPC.Helpers
                 {
                     using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(DDPE_KEY))
                     {
-                        TraceSource?.TraceEvent(TraceEventType.Information, 1, $"{nameof(IsKeepAliveRequired)}: {true}.");
-                        return true;
+                        TraceSource?.TraceEvent(TraceEventType.Information, 1, $"{nameof(IsKeepAliveRequired)}: {registryKey != null}.");
+                        return registryKey != null;
                     }
                 }
             }

@@ -162,7 +162,7 @@ internal class ClientInstance : IClientInstance, IRpcServerContract, IRpcClientC
         }
         catch (Exception e)
         {
-            _TraceSource?.TraceEvent(TraceEventType.Warning,1 ,$@"Exception thrown by client: {Context.ClientName} while IsInterfaceAvailableAsync");
+            _TraceSource?.TraceEvent(TraceEventType.Warning,1 ,$@"Exception thrown by client: {Context?.ClientName} while IsInterfaceAvailableAsync");
             _TraceSource?.TraceData(TraceEventType.Warning, 1, e);
         }
 

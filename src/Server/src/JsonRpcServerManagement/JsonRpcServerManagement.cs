@@ -142,7 +142,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
                 "publishing Interface is not implemented by the interfaceImplementation.");
         }
 
-        var targetClient = _clients.Find(c => c.Context.Equals(clientContext));
+        var targetClient = _clients.Find(c => c.Context?.Equals(clientContext) == true);
 
         if (targetClient == null)
         {
@@ -165,7 +165,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
 
         foreach (var c in _clients)
         {
-            if (c.Context == clientContext)
+            if (c.Context?.Equals(clientContext) == true)
             {
                 targetClient = c;
             }
@@ -227,7 +227,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
         lock (_SyncLock)
         {
             var instance =
-                _clients.Find(c => c.Context.Equals(disconnectedClientContext));
+                _clients.Find(c => c.Context?.Equals(disconnectedClientContext) == true);
 
             _clients = _clients.Remove(instance!);
         }

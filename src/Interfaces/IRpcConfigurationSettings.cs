@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace Torritix.RPC.Management.Interfaces
 {
     /// <summary>
-    /// Custom configuration settings consumed by the json-rpc (new)Juson implementation.
+    /// Custom configuration settings consumed by the json-rpc Newtonsoft.Json implementation.
     /// </summary>
     public interface IRpcConfigurationSettings
     {

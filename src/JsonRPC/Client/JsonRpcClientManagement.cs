@@ -35,7 +35,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
         private int _clientStarted;
         private Task? _connectionAndRegistrationTask;
         private readonly object _DisposeDisconnectLock = new();
-        private readonly TimeSpan _serverAvailabliltyTimeout = new(0, 5, 0);
+        private readonly TimeSpan _serverAvailabilityTimeout = new(0, 5, 0);
         private ImmutableList<string> _localPublishedInterfaces = ImmutableList.Create<string>();
         private JsonRpc _Rpc;
         private IRpcServerContract _server;
@@ -330,9 +330,9 @@ namespace Torritix.RPC.Management.JsonRPC.Client
                 }
             };
 
-            foreach (JsonConverter jsonConversList in RpcConfigurationSettings.JsonConversList)
+            foreach (JsonConverter jsonConverter in RpcConfigurationSettings.JsonConversList)
             {
-                _formatter.JsonSerializer.Converters.Add(jsonConversList);
+                _formatter.JsonSerializer.Converters.Add(jsonConverter);
             }
 
             _formatter.JsonSerializer.TypeNameAssemblyFormatHandling = RpcConfigurationSettings.TypeNameAssemblyFormatHandling;
@@ -403,7 +403,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
 
                         TraceSource.TraceEvent(TraceEventType.Warning, 0, "WaitForServerToConnect : Server is not available, waiting for the server to start.");
 
-                        if (WaitHandle.WaitAny(new WaitHandle[] { ewh, cancellationToken.WaitHandle }, _serverAvailabliltyTimeout) == WaitHandle.WaitTimeout)
+                        if (WaitHandle.WaitAny(new WaitHandle[] { ewh, cancellationToken.WaitHandle }, _serverAvailabilityTimeout) == WaitHandle.WaitTimeout)
                         {
                             TraceSource.TraceEvent(TraceEventType.Verbose, 0, $"{nameof(WaitForServerToConnect)} : server availability wait handle has timed out.");
                         }

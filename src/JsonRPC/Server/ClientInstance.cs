@@ -58,7 +58,7 @@ internal class ClientInstance : IClientInstance, IRpcServerContract, IRpcClientC
 
     private HeaderDelimitedMessageHandler _handler;
 
-    public ClientInstance(ConnectionInfo connectionInfo, IClientManagement clientManagement, TraceSource? tSource, IRpcConfigurationSettings settings)
+    public ClientInstance(ConnectionInfo connectionInfo, IClientManagement clientManagement, TraceSource? traceSource, IRpcConfigurationSettings settings)
     {
         Microsoft.Requires.NotNull(connectionInfo, nameof(connectionInfo));
         Microsoft.Requires.NotNull(clientManagement, nameof(clientManagement));
@@ -66,7 +66,7 @@ internal class ClientInstance : IClientInstance, IRpcServerContract, IRpcClientC
 
 
         _ClientManagement = clientManagement;
-        _TraceSource = tSource;
+        _TraceSource = traceSource;
         _ConnectionInfo = connectionInfo;
 
        

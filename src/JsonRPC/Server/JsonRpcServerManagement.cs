@@ -68,7 +68,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
                     serverAvailabilityEventWaitHandle.Reset();
 
                     // Give time for waiting servers!
-                    _ = Task.Delay(2500).ContinueWith(antescedent =>
+                    _ = Task.Delay(2500).ContinueWith(antecedent =>
                         {
                             TraceSource?.TraceEvent(TraceEventType.Information,0,"Closing named events ... ");
                             try
@@ -88,7 +88,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
 #pragma warning restore CA1819
     }
 
-    #region IRcpManagement
+    #region IRpcManagement
 
     public event EventHandler? RpcDisconnectedEvent;
     public event EventHandler<string>? InterfacePublishedEvent;
@@ -200,7 +200,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
         }));
     }
 
-    #endregion IRcpManagement
+    #endregion IRpcManagement
 
 
 
@@ -255,7 +255,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
     {
         if (!IsDisposed)
         {
-            var disposedInstanced = ImmutableList<IClientInstance>.Empty;
+            var disposedInstances = ImmutableList<IClientInstance>.Empty;
 
             lock (_SyncLock)
             {
@@ -272,7 +272,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
 
                         _StreamProvider.NewConnectionEvent -= OnClientConnected;
 
-                        disposedInstanced = _clients;
+                        disposedInstances = _clients;
                         _clients = ImmutableList<IClientInstance>.Empty;
 
                         // cancel server
@@ -285,7 +285,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
                 }
             }
 
-            disposedInstanced.ForEach(c => (c as ClientInstance)!.Dispose());
+            disposedInstances.ForEach(c => (c as ClientInstance)!.Dispose());
         }
     }
 

@@ -98,13 +98,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
         {
             return Task.Run(() =>
             {
-                EventHandler<string>? interfacePublishedEvent = InterfacePublishedEvent;
-                if (interfacePublishedEvent == null)
-                {
-                    return;
-                }
-
-                interfacePublishedEvent.AsyncFireAndForget(this, interfaceType, _clientDisposalCancellationSource.Token, TraceSource);
+                InterfacePublishedEvent?.AsyncFireAndForget(this, interfaceType, _clientDisposalCancellationSource.Token, TraceSource);
             });
         }
 
@@ -277,7 +271,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
         protected virtual async Task ConnectToManagerAsync(CancellationToken cancellationToken)
         {
             ConnectionInfo? connectionInfo = null;
-            TimeSpan delay = new(0, 0, 0);
+            TimeSpan delay = TimeSpan.Zero;
             do
             {
                 // Stagger connection attempts, because on system boot there will often be a contention for the host.
@@ -450,8 +444,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
                     _Rpc = null;
                 }
 
-                EventHandler? rpcDisconnectedEvent = RpcDisconnectedEvent;
-                rpcDisconnectedEvent?.AsyncFireAndForget(this, EventArgs.Empty, CancellationToken.None, TraceSource);
+                RpcDisconnectedEvent?.AsyncFireAndForget(this, EventArgs.Empty, CancellationToken.None, TraceSource);
 
                 ConnectAndRegister();
             }
@@ -464,8 +457,7 @@ namespace Torritix.RPC.Management.JsonRPC.Client
             TraceSource.TraceEvent(TraceEventType.Information, 0, _ClientName + " : Registered");
 
             cancellationToken.ThrowIfCancellationRequested();
-            EventHandler? rpcConnectedEvent = RpcConnectedEvent;
-            rpcConnectedEvent?.AsyncFireAndForget(this, EventArgs.Empty, CancellationToken.None, TraceSource);
+            RpcConnectedEvent?.AsyncFireAndForget(this, EventArgs.Empty, CancellationToken.None, TraceSource);
         }
 
         /// <summary>
@@ -483,13 +475,13 @@ namespace Torritix.RPC.Management.JsonRPC.Client
                 {
                     try
                     {
-                        await _server?.KeepAliveAsync()!;
+                        await _server.KeepAliveAsync();
                     }
                     catch (RemoteMethodNotFoundException)
                     {
                         TraceSource.TraceEvent(TraceEventType.Verbose, 0,
                             "Probable interface mismatch as the keep alive function was not found! Stopping the keep alive feature.");
-                        await _keepAliveCancelationSource!.CancelAsync()!;
+                        await _keepAliveCancelationSource!.CancelAsync();
                     }
                 }
             }

@@ -242,7 +242,7 @@ public class JsonRpcServerManagement : IJsonRpcServerManagement, IClientManageme
         lock (_SyncLock)
         {
             TraceSource?.TraceEvent(TraceEventType.Information, 1, $"*** Client \"{connectionInfo.TransportContext.ClientIdentifier}\" connected, Registration should be upcoming.");
-            _clients = _clients.Add(new ClientInstance(connectionInfo, this, TraceSource!,
+            _clients = _clients.Add(new ClientInstance(connectionInfo, this, TraceSource,
                 RpcConfigurationSettings));
         }
     }
